@@ -60,6 +60,13 @@ namespace Tests
         // A message-log line without its colour tags.
         internal static bool Said(string text) => Messages.Any(m => System.Text.RegularExpressions.Regex.Replace(m, "<[^>]*>", "") == text);
 
+        internal static Character Teammate(string name, float x)
+        {
+            Character c = Host.AddTeammate(name, new Vector3(x, 0f, 0f));
+            Host.Frame();
+            return c;
+        }
+
         internal static void Kill(Character c) => c.photonView.RPC("RPCA_Die", Photon.Pun.RpcTarget.All);
 
         internal static void Give(Character c, string item) => c.refs.items.RPC_SpawnItemInHandMaster(item);
