@@ -71,6 +71,16 @@ namespace Tests
 
         internal static void Give(Character c, string item) => c.refs.items.RPC_SpawnItemInHandMaster(item);
 
+        internal static string[] Slots(Character c) =>
+            new byte[] { 0, 1, 2, 250, 3 }.Select(i => c.player.GetItemSlot(i).GetPrefabName()).ToArray();
+
+        // Three pocket items, a fourth in his hands and a backpack on his back.
+        internal static void Equip(Character c)
+        {
+            foreach (string item in new[] { "Rope", "Compass", "Banana", "Apple" }) Give(c, item);
+            Photon.Pun.PhotonNetwork.Instantiate("0_Items/Backpack", c.Center, Quaternion.identity).GetComponent<Backpack>().Wear(c);
+        }
+
         private class Tee : TextWriter
         {
             private readonly TextWriter a, b;
