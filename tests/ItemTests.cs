@@ -14,12 +14,6 @@ namespace Tests
         private static int Held(Character c) => KeepItemsPatches.HeldSlot(c.refs.items);
         private static Item[] OnGround() => Object.FindObjectsByType<Item>(FindObjectsSortMode.None);
 
-        private static void ReviveAllKey()
-        {
-            Host.Press(KeyCode.Y);
-            Host.Frame();
-        }
-
         private static Character Equipped()
         {
             Character me = World.NewRun();
@@ -38,7 +32,7 @@ namespace Tests
             Assert.Equal(Kept, World.Slots(me));
             Backpack pack = Assert.Single(Object.FindObjectsByType<Backpack>(FindObjectsSortMode.None));
             Assert.True(Vector3.Distance(pack.transform.position, died) < 1f);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Assert.Equal(-1, Held(me));
             Host.RunSeconds(1.6f);
             Assert.Equal(250, Held(me));
@@ -89,7 +83,7 @@ namespace Tests
             Character me = Equipped();
             World.Kill(me);
             Host.RunSeconds(1f);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Host.RunSeconds(3.5f);
             Assert.Equal("Backpack", World.Slots(me)[4]);
             Assert.Empty(Object.FindObjectsByType<Backpack>(FindObjectsSortMode.None));
@@ -104,7 +98,7 @@ namespace Tests
             World.Kill(me);
             Host.RunSeconds(1f);
             Object.FindAnyObjectByType<Backpack>().Wear(bob);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Host.RunSeconds(3.5f);
             Assert.Equal("", World.Slots(me)[4]);
             Assert.True(World.Said("Someone else has your backpack"));
@@ -117,7 +111,7 @@ namespace Tests
             Plugin.BackpackReturns.Value = false;
             World.Kill(me);
             Host.RunSeconds(1f);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Host.RunSeconds(3.5f);
             Assert.Equal("", World.Slots(me)[4]);
             Plugin.Mark mark = Assert.Single(Plugin.Instance.CollectMarks());
@@ -132,7 +126,7 @@ namespace Tests
             Host.RunSeconds(3.5f);
             Assert.True(me.data.dead && me.data.zombified);
             Assert.Equal(Kept, World.Slots(me));
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Assert.False(me.data.dead || me.data.zombified);
             Host.RunSeconds(1.6f);
             Assert.Equal(250, Held(me));

@@ -18,12 +18,6 @@ namespace Tests
         private static string Label(Button b) => b.GetComponentInChildren<TextMeshProUGUI>(true).text;
         private static float Y(Component c) => ((RectTransform)c.transform).anchoredPosition.y;
 
-        private static void Key(KeyCode key)
-        {
-            Host.Press(key);
-            Host.Frame();
-        }
-
         private static void Click(Button b)
         {
             b.onClick.Invoke();
@@ -51,12 +45,12 @@ namespace Tests
         {
             Character me = World.NewRun();
             World.Kill(World.Teammate("Bob", 3f));
-            Key(KeyCode.U);
+            World.Key(KeyCode.U);
             Host.Frame();
             Assert.True(Plugin.Instance.PanelOpen);
             Assert.True(Cursor.visible && Cursor.lockState == CursorLockMode.None && PanelInputPatch.Blocking());
             Assert.Equal("", me.interactionText);
-            Key(KeyCode.U);
+            World.Key(KeyCode.U);
             Host.Frame();
             Assert.False(Plugin.Instance.PanelOpen);
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
@@ -67,12 +61,12 @@ namespace Tests
         public void ThePauseMenuOrTheItemWheelClosesThePanel()
         {
             World.NewRun();
-            Key(KeyCode.U);
+            World.Key(KeyCode.U);
             Host.ShowPauseMenu(true);
             Host.Frame();
             Assert.False(Plugin.Instance.PanelOpen);
             Host.ShowPauseMenu(false);
-            Key(KeyCode.U);
+            World.Key(KeyCode.U);
             GUIManager.instance.wheelActive = true;
             Host.Frame();
             Assert.False(Plugin.Instance.PanelOpen);
@@ -86,7 +80,7 @@ namespace Tests
             Object.DestroyImmediate(font);
             try
             {
-                Key(KeyCode.U);
+                World.Key(KeyCode.U);
                 Assert.False(Plugin.Instance.PanelOpen);
                 Assert.True(World.Said("The revive panel can't open yet (the game UI isn't loaded)"));
             }
@@ -104,7 +98,7 @@ namespace Tests
             World.Kill(dan);
             Object.Destroy(Plugin.FindSkeleton(dan).gameObject);
             Host.RunSeconds(3.5f);
-            Key(KeyCode.U);
+            World.Key(KeyCode.U);
             Assert.Contains("bones  3m  2 left", Shown());
             Assert.Contains("zombie  6m  2 left", Shown());
             Assert.Contains("no body  2 left", Shown());
@@ -125,7 +119,7 @@ namespace Tests
             World.Teammate("Bob", 10f);
             Character carl = World.Teammate("Carl", 20f);
             World.Kill(me);
-            Key(KeyCode.Y);
+            World.Key(KeyCode.Y);
             Assert.True(Plugin.Instance.PanelOpen);
             Assert.Contains("Where do you want to come back?", Shown());
             Assert.Contains("Bob  ·  10m", Shown());
@@ -133,7 +127,7 @@ namespace Tests
                 Object.FindObjectsByType<Button>(FindObjectsSortMode.None).Select(Label).Where(l => l.Length > 0 && l != "Revive" && l != "Leaderboard" && l != "Settings"));
             Click(Banner("Back"));
             Assert.Contains("Revive everyone  (Y)", Shown());
-            Key(KeyCode.Y);
+            World.Key(KeyCode.Y);
             Click(OnRow("Carl", "Go there"));
             Assert.False(me.data.dead);
             Assert.True(Vector3.Distance(me.Center, carl.Center) < 2f);
@@ -141,7 +135,7 @@ namespace Tests
 
             Host.RunSeconds(3.5f);
             World.Kill(me);
-            Key(KeyCode.Y);
+            World.Key(KeyCode.Y);
             Assert.Contains("Carl  ·  1m", Shown());
             Click(Banner("Next to the nearest"));
             Assert.True(Vector3.Distance(me.Center, carl.Center) < 2f);
@@ -154,12 +148,12 @@ namespace Tests
             Plugin.SoloTestMode.Value = true;
             Character bob = World.Teammate("Bob", 3f);
             World.Kill(bob);
-            Key(KeyCode.Y);
+            World.Key(KeyCode.Y);
             bob.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 1f);
             Host.RunSeconds(3.1f);
-            Key(KeyCode.Y);
+            World.Key(KeyCode.Y);
             World.Kill(bob);
-            Key(KeyCode.U);
+            World.Key(KeyCode.U);
             Click(Banner("Leaderboard"));
             Assert.Contains("Died most: Bob<color=#9E9A88> (2)</color>        Saved most: Scout<color=#9E9A88> (1)</color>", Shown());
             Assert.Contains("<line-height=56>Bob<pos=46%>2<pos=60%>1<pos=75%>0<pos=90%>1\nScout<pos=46%>0<pos=60%>0<pos=75%>1<pos=90%>0\n", Shown());
@@ -177,7 +171,7 @@ namespace Tests
         public void TheSettingsTabFlipsStepsAndChangesWhatThePluginUses()
         {
             Character me = World.NewRun();
-            Key(KeyCode.U);
+            World.Key(KeyCode.U);
             Click(Banner("Settings"));
             Click(GameUI.Instance.settingButtons[Plugin.HoldEnabled]);
             Assert.False(Plugin.HoldEnabled.Value);
@@ -193,7 +187,7 @@ namespace Tests
             Click(OnRow("Revive protection (s)", "−"));
             Assert.Equal(0f, Plugin.ProtectionSeconds.Value);
             Assert.Contains("Off", Shown());
-            Key(KeyCode.U);
+            World.Key(KeyCode.U);
             World.Kill(World.Teammate("Bob", 3f));
             Host.Frame();
             Assert.Equal("Use the Book of Bones", me.interactionText);
@@ -221,7 +215,7 @@ namespace Tests
             World.NewRun();
             Plugin.LeaderboardEnabled.Value = true;
             World.Kill(World.Teammate("Bob", 3f));
-            Key(KeyCode.Y);
+            World.Key(KeyCode.Y);
             Host.RunSeconds(1.1f);
             Assert.Contains("<color=#F1C100>This run<pos=165>Died<pos=230>Saved</color>\nBob<pos=175>1<pos=240>0\nScout<pos=175>0<pos=240>1", Shown());
             Plugin.LeaderboardEnabled.Value = false;
@@ -246,7 +240,7 @@ namespace Tests
             Plugin.MarkersMaxDistance.Value = 15f;
             Host.Frame();
             Assert.Equal(new[] { "Bones Bob" }, Texts().Where(t => t.text.StartsWith("Bones")).Select(t => t.text.Substring(0, 9)));
-            Key(KeyCode.U);
+            World.Key(KeyCode.U);
             Assert.DoesNotContain(Shown(), t => t.StartsWith("Bones"));
         }
     }

@@ -90,8 +90,7 @@ namespace Tests
             dan.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 1f);
             Host.Frame();
             Assert.True(dan.data.fullyPassedOut);
-            Host.Press(KeyCode.Y);
-            Host.Frame();
+            World.Key(KeyCode.Y);
             Assert.False(bob.data.dead || carl.data.dead || dan.data.passedOut);
             Assert.True(World.Said("Scout got Dan back up"));
         }
@@ -117,12 +116,10 @@ namespace Tests
             World.Kill(bob);
             GameObject field = new GameObject("Chat", typeof(TMP_InputField));
             new GameObject("EventSystem", typeof(EventSystem)).GetComponent<EventSystem>().currentSelectedGameObject = field;
-            Host.Press(KeyCode.Y);
-            Host.Frame();
+            World.Key(KeyCode.Y);
             Assert.True(bob.data.dead);
             EventSystem.current.currentSelectedGameObject = null;
-            Host.Press(KeyCode.Y);
-            Host.Frame();
+            World.Key(KeyCode.Y);
             Assert.False(bob.data.dead);
         }
 
@@ -134,8 +131,7 @@ namespace Tests
             World.Teammate("Bob", 10f);
             World.Kill(me);
             Vector3 hip = Hip(me);
-            Host.Press(KeyCode.Y);
-            Host.Frame();
+            World.Key(KeyCode.Y);
             Assert.False(me.data.dead);
             Assert.True(Vector3.Distance(me.transform.position, hip) < 3f);
             Assert.True(World.Said("Scout revived themselves"));
@@ -149,8 +145,7 @@ namespace Tests
             Plugin.SoloTestMode.Value = true;
             Character bob = World.Teammate("Bob", 30f), carl = World.Teammate("Carl", 12f);
             World.Kill(me);
-            Host.Press(KeyCode.Y);
-            Host.Frame();
+            World.Key(KeyCode.Y);
             Assert.True(Vector3.Distance(me.Center, carl.Center) < 2f);
 
             Host.RunSeconds(4f);
@@ -158,8 +153,7 @@ namespace Tests
             World.Kill(carl);
             Vector3 spot = me.transform.position;
             World.Kill(me);
-            Host.Press(KeyCode.Y);
-            Host.Frame();
+            World.Key(KeyCode.Y);
             Assert.False(me.data.dead);
             Assert.True(Vector3.Distance(me.transform.position, spot) < 3f);
         }
@@ -207,8 +201,7 @@ namespace Tests
             Character bob = World.Teammate("Bob", 300f);
             Host.RunSeconds(1f);
             World.Kill(bob);
-            Host.Press(KeyCode.Y);
-            Host.Frame();
+            World.Key(KeyCode.Y);
             Assert.True(Vector3.Distance(bob.Center, me.Center) < 2f);
 
             bob.transform.position = new Vector3(300f, 0f, 0f);
@@ -227,14 +220,30 @@ namespace Tests
         }
 
         [Fact]
+        public void ABodyThatFellOffWithNobodyStandingAndNoCampfireComesBackWhereHeLastStood()
+        {
+            Character me = World.NewRun();
+            Plugin.AutoEnabled.Value = true;
+            Plugin.AutoDelay.Value = 1f;
+            Object.FindAnyObjectByType<Campfire>().Lit = false;
+            Character bob = World.Teammate("Bob", 5f);
+            Host.RunSeconds(1f);
+            World.Kill(bob);
+            Plugin.FindSkeleton(bob).transform.position = new Vector3(300f, -20f, 0f);
+            me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 1f);
+            Host.RunSeconds(1.5f);
+            Assert.False(bob.data.dead);
+            Assert.True(Vector3.Distance(bob.transform.position, new Vector3(5f, 0f, 0f)) < 2f);
+        }
+
+        [Fact]
         public void ASpotTakenByAnotherSkeletonIsMovedClear()
         {
             World.NewRun();
             Character bob = World.Teammate("Bob", 3f), carl = World.Teammate("Carl", 3.5f);
             World.Kill(carl);
             World.Kill(bob);
-            Host.Press(KeyCode.Y);
-            Host.Frame();
+            World.Key(KeyCode.Y);
             Assert.DoesNotContain(Physics.OverlapSphere(Plugin.lastPlacementPos, 0.9f, ~0, QueryTriggerInteraction.Ignore),
                 c => c.GetComponentInParent<Skelleton>() != null);
         }

@@ -13,12 +13,6 @@ namespace Tests
     {
         private static float Status(Character c) => c.refs.afflictions.statusSum;
 
-        private static void ReviveAllKey()
-        {
-            Host.Press(KeyCode.Y);
-            Host.Frame();
-        }
-
         [Theory]
         [InlineData(true, 0.3f)]
         [InlineData(false, 0f)]
@@ -28,7 +22,7 @@ namespace Tests
             Plugin.ApplyPenalty.Value = penalty;
             Character bob = World.Teammate("Bob", 3f);
             World.Kill(bob);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Assert.Equal(hunger, Status(bob), 3);
         }
 
@@ -43,7 +37,7 @@ namespace Tests
             Plugin.SelfPlace.Value = SelfRevivePlace.Body;
             World.Teammate("Bob", 10f);
             World.Kill(me);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             me.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 0.5f);
             Assert.Equal(poisonAtOnce, Status(me), 3);
             Host.RunSeconds(seconds + 0.2f);
@@ -58,11 +52,11 @@ namespace Tests
             Plugin.MaxRevives.Value = 1;
             Character bob = World.Teammate("Bob", 3f);
             World.Kill(bob);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Assert.False(bob.data.dead);
             Host.RunSeconds(3.1f);
             World.Kill(bob);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Assert.True(bob.data.dead);
             Assert.True(World.Said("Bob has no revives left this run (1)"));
 
@@ -73,7 +67,7 @@ namespace Tests
             Host.RunSeconds(1f);
             bob = Character.AllCharacters.Single(c => c.characterName == "Bob");
             World.Kill(bob);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Assert.False(bob.data.dead);
         }
 
@@ -84,7 +78,7 @@ namespace Tests
             Plugin.ReviverHungerCost.Value = 0.2f;
             Character bob = World.Teammate("Bob", 3f);
             World.Kill(bob);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Assert.Equal(0.2f, Status(me), 3);
             bob.transform.position = new Vector3(-2f, 0f, 0f);
             Host.RunSeconds(3.1f);
@@ -103,7 +97,7 @@ namespace Tests
             Plugin.ReviveCost.Value = ReviveCostItem.Bandage;
             Character bob = World.Teammate("Bob", 3f);
             World.Kill(bob);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Assert.True(bob.data.dead);
             Assert.True(World.Said("You need a bandage to revive Bob"));
             World.Give(me, "Rope");
@@ -127,7 +121,7 @@ namespace Tests
             Character bob = World.Teammate("Bob", 3f), dan = World.Teammate("Dan", 6f);
             dan.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 1f);
             Host.Frame();
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Assert.False(dan.data.passedOut);
             Plugin.AutoEnabled.Value = true;
             Plugin.AutoDelay.Value = 1f;
@@ -144,7 +138,7 @@ namespace Tests
             Plugin.LeaderboardEnabled.Value = true;
             Character bob = World.Teammate("Bob", 3f);
             World.Kill(bob);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Host.RunSeconds(3.1f);
             World.Kill(bob);
             Host.Frame();
@@ -160,7 +154,7 @@ namespace Tests
             Plugin.Notify.Value = false;
             Character bob = World.Teammate("Bob", 3f);
             World.Kill(bob);
-            ReviveAllKey();
+            World.Key(KeyCode.Y);
             Host.RunSeconds(1.5f);
             Assert.False(bob.data.dead);
             Assert.Empty(World.Messages);

@@ -67,6 +67,13 @@ namespace Tests
             return c;
         }
 
+        // A key pressed by the player, and the frame that sees it.
+        internal static void Key(KeyCode key)
+        {
+            Host.Press(key);
+            Host.Frame();
+        }
+
         internal static void Kill(Character c) => c.photonView.RPC("RPCA_Die", Photon.Pun.RpcTarget.All);
 
         internal static void Give(Character c, string item) => c.refs.items.RPC_SpawnItemInHandMaster(item);
