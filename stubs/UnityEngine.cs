@@ -51,7 +51,7 @@ namespace UnityEngine
         {
             GameObject source = original is Component c ? c.gameObject : (GameObject)(Object)original;
             GameObject copy = Copy(source, parent);
-            copy.name = source.name + (parent == null ? "(Clone)" : "");
+            copy.name = source.name + "(Clone)";
             if (original is GameObject) return (T)(Object)copy;
             return (T)(Object)copy.components[source.components.IndexOf((Component)(Object)original)];
         }
