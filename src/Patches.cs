@@ -294,11 +294,12 @@ internal static class BackpackPatches
     private static void Died(Character c)
     {
         if (c == null || !c.IsLocal || c.player == null || Plugin.Instance == null) return;
+        // Every death forgets the backpack of the one before, so a death without one brings none back.
+        droppedViewId = -1;
         ItemSlot backpack = c.player.GetItemSlot(BackpackSlot);
         if (backpack == null || backpack.IsEmpty()) return;
         // The ID set captures every backpack that already exists, so the search later only looks
         // at backpacks that appeared after this death.
-        droppedViewId = -1;
         var existing = new HashSet<int>();
         foreach (Backpack b in UnityEngine.Object.FindObjectsByType<Backpack>(FindObjectsSortMode.None))
             if (b != null && b.photonView != null) existing.Add(b.photonView.ViewID);

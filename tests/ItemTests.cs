@@ -105,6 +105,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ADeathWithoutABackpackBringsNoWordOfOne()
+        {
+            Character me = Equipped();
+            World.Kill(me);
+            Host.RunSeconds(1f);
+            World.Key(KeyCode.Y);
+            Host.RunSeconds(3.5f);
+            me.refs.items.DropItemFromSlotRPC(3, me.Center);
+            Host.RunSeconds(1f);
+            World.Kill(me);
+            Host.RunSeconds(3.1f);
+            World.Key(KeyCode.Y);
+            Host.RunSeconds(3.5f);
+            Assert.False(World.Said("Someone else has your backpack"));
+        }
+
+        [Fact]
         public void WithBackpackReturnsOffTheBackpackStaysAndIsMarked()
         {
             Character me = Equipped();
