@@ -235,15 +235,18 @@ public class CharacterAfflictions : MonoBehaviour
     public void AddAffliction(Affliction affliction, bool fromRPC)
     {
         afflictions.Add(affliction);
-        Data.Invincible = afflictions.OfType<Affliction_Invincibility>().Any();
+        KeepInvincible();
     }
 
     private void Update()
     {
         foreach (Affliction a in afflictions) a.timeElapsed += Time.deltaTime;
         afflictions.RemoveAll(a => a.timeElapsed >= a.totalTime);
-        Data.Invincible = afflictions.OfType<Affliction_Invincibility>().Any();
+        KeepInvincible();
     }
+
+    // Invincible while an invincibility affliction lasts.
+    private void KeepInvincible() => Data.Invincible = afflictions.OfType<Affliction_Invincibility>().Any();
 }
 
 // The inventory: three pockets, slot 3 the backpack, slot 250 the hands for an item with no pocket.
