@@ -397,6 +397,8 @@ namespace HostReviveModFX
         {
             Character me = Character.localCharacter;
             int done = 0;
+            // A refused request says why itself, so only a press that finds nobody to revive says so.
+            bool found = me != null && me.data.dead;
             foreach (Character c in Character.AllCharacters.ToArray())
             {
                 if (!IsTeammate(c)) continue;
@@ -405,13 +407,14 @@ namespace HostReviveModFX
                 if (c == me && me.data.dead) continue;
                 bool active = c.data.dead || (ReviveAllIncludesDowned.Value && c.data.fullyPassedOut);
                 if (!active) continue;
+                found = true;
                 if (RequestRevive(c, ReviveAllPlace.Value, null, me))
                     done++;
             }
             // Evaluated after the loop, so a self revive is attempted even when teammates were
             // revived; it can still be refused by the cooldown or limit.
             bool self = me != null && me.data.dead && StartSelfRevive();
-            if (done == 0 && !self)
+            if (!found)
                 Message(Dim(T("没有需要复活的队友", "Nobody needs reviving")));
             else if (!ReviveLog.Value && done > 0)
                 Message(Good(T("已复活 " + done + " 名队友", "Revived " + done + " teammate(s)")));

@@ -99,6 +99,28 @@ namespace Tests
         public void ReviveAllLeavesThePassedOutWithoutIncludeDownedAndSaysWhenNobodyNeedsIt()
         {
             World.NewRun();
+            Character bob = World.Teammate("Bob", 6f);
+            World.Kill(bob);
+            World.Key(KeyCode.Y);
+            // Dead again within the cooldown, then past the limit, then without the item it costs:
+            // each press is refused and says no more than why.
+            World.Kill(bob);
+            World.Key(KeyCode.Y);
+            Plugin.MaxRevives.Value = 1;
+            Host.RunSeconds(3.1f);
+            World.Key(KeyCode.Y);
+            Plugin.MaxRevives.Value = 0;
+            Plugin.ReviveCost.Value = ReviveCostItem.FirstAidKit;
+            Host.RunSeconds(3.1f);
+            World.Key(KeyCode.Y);
+            Assert.True(bob.data.dead);
+            Assert.True(World.Said("Bob has no revives left this run (1)"));
+            Assert.True(World.Said("You need a first-aid kit to revive Bob"));
+            Assert.False(World.Said("Nobody needs reviving"));
+
+            Plugin.ReviveCost.Value = ReviveCostItem.None;
+            Host.RunSeconds(3.1f);
+            World.Key(KeyCode.Y);
             Plugin.ReviveAllIncludesDowned.Value = false;
             Character dan = World.Teammate("Dan", 3f);
             dan.refs.afflictions.AddStatus(CharacterAfflictions.STATUSTYPE.Poison, 1f);
@@ -256,7 +278,7 @@ namespace Tests
             Character me = World.NewRun();
             Plugin.SoloTestMode.Value = solo;
             World.Kill(me);
-            Host.RunSeconds(0.5f);
+            Host.RunSeconds(4.5f);
             Assert.Equal(scene, SceneManager.GetActiveScene().name);
         }
     }
