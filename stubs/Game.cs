@@ -2,6 +2,8 @@
 // onto the ground, die, leave a skeleton, pass out, turn into mushroom zombies and are revived;
 // statuses, the inventory, items, the interaction hold, the GUI manager, the message log and the
 // scenes. Each rule is the game's plainest one, written from what the plug-in expects of it.
+// When the last player who isn't a bot dies, the run ends: the game shows its end of run for a few
+// seconds (EndOfRunSeconds) and then goes back to the Airport.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -67,7 +69,7 @@ public class CharacterRefs
 public class Character : MonoBehaviourPun
 {
     public const KeyCode InteractKey = KeyCode.E;
-    private const float Reach = 4f, FallSpeed = 15f, DieAfterLying = 10f, WakeAfterInstant = 3f, TurnSeconds = 3f;
+    private const float Reach = 4f, FallSpeed = 15f, DieAfterLying = 10f, WakeAfterInstant = 3f, TurnSeconds = 3f, EndOfRunSeconds = 4f;
     public static Character localCharacter;
     public static List<Character> AllCharacters = new List<Character>();
     public CharacterData data = new CharacterData();
@@ -208,10 +210,17 @@ public class Character : MonoBehaviourPun
         data.groundedFor = 0f;
     }
 
-    // When every character that isn't a bot is dead, the run ends back at the Airport.
+    // When every character that isn't a bot is dead, the run ends back at the Airport a few
+    // seconds later.
     public void CheckEndGame()
     {
-        if (AllCharacters.All(c => c.isBot || c.data.dead)) SceneManager.LoadScene("Airport");
+        if (AllCharacters.All(c => c.isBot || c.data.dead)) StartCoroutine(EndOfRun());
+    }
+
+    private IEnumerator EndOfRun()
+    {
+        yield return new WaitForSeconds(EndOfRunSeconds);
+        SceneManager.LoadScene("Airport");
     }
 }
 

@@ -24,6 +24,9 @@ namespace Tests
             Host.Frame();
         }
 
+        private static int ScoutsDeaths() =>
+            int.Parse(System.Text.RegularExpressions.Regex.Match(string.Join("\n", Shown()), "Scout<pos=46%>(\\d+)").Groups[1].Value);
+
         private static Button Banner(string label) => Object.FindObjectsByType<Button>(FindObjectsSortMode.None).First(b => Label(b) == label);
 
         // The button labelled so on the row that shows this text.
@@ -158,13 +161,17 @@ namespace Tests
             Assert.Contains("Died most: Bob<color=#9E9A88> (2)</color>        Saved most: Scout<color=#9E9A88> (1)</color>", Shown());
             Assert.Contains("<line-height=56>Bob<pos=46%>2<pos=60%>1<pos=75%>0<pos=90%>1\nScout<pos=46%>0<pos=60%>0<pos=75%>1<pos=90%>0\n", Shown());
 
-            SceneManager.LoadScene("Airport");
-            Host.RunSeconds(0.5f);
+            // Scout dies last, so the run ends and the game goes back to the Airport; that death counts too.
+            Click(Banner("All time"));
+            int deaths = ScoutsDeaths();
+            Plugin.SoloTestMode.Value = false;
+            World.Kill(me);
+            Host.RunSeconds(4.5f);
             Object.FindAnyObjectByType<AirportCheckInKiosk>().StartGame(0);
             Host.RunSeconds(0.5f);
+            Assert.Equal(deaths + 1, ScoutsDeaths());
+            Click(Banner("This run"));
             Assert.Contains("<line-height=56><color=#9E9A88>Nothing yet</color>", Shown());
-            Click(Banner("All time"));
-            Assert.Contains(Shown(), t => t.StartsWith("<line-height=56>") && t.Contains("Bob<pos=46%>"));
         }
 
         [Fact]

@@ -61,7 +61,7 @@ namespace Tests
             Assert.True(World.Said("Bob has no revives left this run (1)"));
 
             World.Kill(me);
-            Host.RunSeconds(1f);
+            Host.RunSeconds(4.5f);
             Assert.Equal("Airport", SceneManager.GetActiveScene().name);
             Object.FindAnyObjectByType<AirportCheckInKiosk>().StartGame(0);
             Host.RunSeconds(1f);
@@ -136,15 +136,21 @@ namespace Tests
         {
             Character me = World.NewRun();
             Plugin.LeaderboardEnabled.Value = true;
+            Plugin.SelfPlace.Value = SelfRevivePlace.Body;
             Character bob = World.Teammate("Bob", 3f);
             World.Kill(bob);
             World.Key(KeyCode.Y);
+            World.Kill(me);
+            World.Key(KeyCode.Y);
             Host.RunSeconds(3.1f);
+            World.Kill(me);
+            World.Key(KeyCode.Y);
             World.Kill(bob);
             Host.Frame();
+            // The last death ends the run and counts.
             World.Kill(me);
-            Host.RunSeconds(0.5f);
-            Assert.True(World.Said("Revives this run: 1; died most: Bob (2); saved most: Scout (1)"));
+            Host.RunSeconds(4.5f);
+            Assert.True(World.Said("Revives this run: 3; died most: Scout (3); saved most: Scout (1)"));
         }
 
         [Fact]
