@@ -413,7 +413,7 @@ namespace HostReviveModFX
             }
             // Evaluated after the loop, so a self revive is attempted even when teammates were
             // revived; it can still be refused by the cooldown or limit.
-            bool self = me != null && me.data.dead && StartSelfRevive();
+            if (me != null && me.data.dead) StartSelfRevive();
             if (!found)
                 Message(Dim(T("没有需要复活的队友", "Nobody needs reviving")));
             else if (!ReviveLog.Value && done > 0)
