@@ -172,10 +172,7 @@ public class Character : MonoBehaviourPun
     public void RPCA_Die()
     {
         if (data.dead) return;
-        refs.items.EquipSlot(Optionable<byte>.None);
-        refs.items.DropAllItems(true);
-        data.dead = true;
-        data.passedOut = data.fullyPassedOut = false;
+        DropAllAndDie();
         new GameObject("Skelleton").AddComponent<Skelleton>().SpawnSkelly(this);
         CheckEndGame();
     }
@@ -191,12 +188,19 @@ public class Character : MonoBehaviourPun
 
     public void FinishZombifying()
     {
-        refs.items.EquipSlot(Optionable<byte>.None);
-        refs.items.DropAllItems(true);
-        data.dead = data.zombified = true;
-        data.passedOut = data.fullyPassedOut = false;
+        DropAllAndDie();
+        data.zombified = true;
         MushroomZombie.Spawn(this);
         CheckEndGame();
+    }
+
+    // Death and the end of turning alike: the hands empty, everything falls, and he is dead.
+    private void DropAllAndDie()
+    {
+        refs.items.EquipSlot(Optionable<byte>.None);
+        refs.items.DropAllItems(true);
+        data.dead = true;
+        data.passedOut = data.fullyPassedOut = false;
     }
 
     [PunRPC]
