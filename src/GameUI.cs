@@ -101,8 +101,9 @@ namespace HostReviveModFX
             {
                 // Characters above U+2E7F count as two columns, so a wide-script name is cut at
                 // about half as many characters as a Latin one. With maxWidth 18, nine such
-                // characters fill the line and the tenth triggers the cut.
-                width += plain[i] > 0x2E7F ? 2 : 1;
+                // characters fill the line and the tenth triggers the cut. The second half of a
+                // surrogate pair, such as an emoji, adds nothing, so a pair is never cut apart.
+                width += char.IsLowSurrogate(plain[i]) ? 0 : plain[i] > 0x2E7F ? 2 : 1;
                 // The cut is taken from the tag-free text, so a shortened name loses its colour
                 // tags, but a name that fits is returned with its tags intact.
                 if (width > maxWidth) return plain.ToString(0, i).TrimEnd() + "…";

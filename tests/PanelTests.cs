@@ -225,6 +225,10 @@ namespace Tests
             World.Key(KeyCode.Y);
             Host.RunSeconds(1.1f);
             Assert.Contains("<color=#F1C100>This run<pos=165>Died<pos=230>Saved</color>\nBob<pos=175>1<pos=240>0\nScout<pos=175>0<pos=240>1", Shown());
+            // An emoji is two columns wide and is never cut in half.
+            World.Kill(World.Teammate("Bob🎮🎮🎮🎮🎮🎮", 6f));
+            Host.RunSeconds(1.1f);
+            Assert.Contains(Shown(), t => t.Contains("\nBob🎮🎮🎮🎮🎮…<pos=175>1"));
             Plugin.LeaderboardEnabled.Value = false;
             Host.Frame();
             Assert.DoesNotContain(Shown(), t => t.Contains("This run"));
